@@ -126,7 +126,7 @@ internal static class TapeStore
         Tapes.Clear();
         _earlyMedia.Clear();
         _earlyUnavailable.Clear();
-        MonitorView.StopReplay(announce: false);
+        MonitorView.StopReplay(keepAlertOff: false);
     }
 
     /// <summary>Which one "BLACKBOX" with a number should play: 1 is the first in the list.</summary>
