@@ -14,8 +14,12 @@ public sealed class CoronerPlugin : BaseUnityPlugin
 {
     static readonly Dictionary<int, string> Causes = new Dictionary<int, string>();
 
-    /// <summary>The stand-in game records the text of a player's death here.</summary>
-    public static void SetCauseOfDeath(int playerIndex, string text) => Causes[playerIndex] = text;
+    /// <summary>The stand-in game records the text of a player's death here; null forgets it.</summary>
+    public static void SetCauseOfDeath(int playerIndex, string text)
+    {
+        if (text == null) Causes.Remove(playerIndex);
+        else Causes[playerIndex] = text;
+    }
 
     /// <summary>The text kept for that player's death, or null when there is none.</summary>
     public string GetCauseOfDeath(int playerIndex) => Causes.TryGetValue(playerIndex, out var t) ? t : null;

@@ -16,8 +16,16 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => (RectTransform)transform;
 
+        /// <summary>Stand-in only: how many vertices the graphic's mesh had when it was last built.</summary>
+        public int MeshVertexCount { get; private set; }
+
         /// <summary>The mesh is rebuilt straight away; the stand-in draws nothing with it.</summary>
-        public void SetVerticesDirty() => OnPopulateMesh(new VertexHelper());
+        public void SetVerticesDirty()
+        {
+            var vh = new VertexHelper();
+            OnPopulateMesh(vh);
+            MeshVertexCount = vh.currentVertCount;
+        }
 
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     }
