@@ -89,9 +89,11 @@ internal static class MediaRecorder
         if (cam == null || now < _nextFrame) return;
         bool high = Plugin.VideoQuality.Value == "High";
         int w = high ? 480 : 320, h = high ? 288 : 192, fps = high ? 20 : 15;
-        // The next frame is due one period from now, so a slow frame delays the rest instead of
-        // bunching them.
-        _nextFrame = now + 1f / fps;
+        // Frames keep to the rate's own beat, whatever the game's frame rate: at 30 steps a second
+        // a 15 fps recording takes every second step. A recorder more than a period behind starts
+        // a new beat rather than catching up in a burst.
+        float period = 1f / fps;
+        _nextFrame = now - _nextFrame > period ? now + period : _nextFrame + period;
 
         if (_target == null || _frameWidth != w || _frameHeight != h)
         {
@@ -190,15 +192,16 @@ internal static class MediaRecorder
         float now = Time.time;
         float from = now - Plugin.TapeSeconds.Value;
 
+        // A setting switched off since the last tick still counts: what it covers stays off the tape.
         var track = new MediaTrack { Width = _frameWidth, Height = _frameHeight };
         foreach (var f in _frames)
         {
-            if (f.Time < from || f.Time > now) continue;
+            if (f.Time < from || f.Time > now || !Plugin.RecordMyView.Value) continue;
             track.Frames.Add(f.Jpeg);
             track.FrameTimes.Add(f.Time - now);
         }
         int samples = Mathf.Min(_soundFilled, (int)(Plugin.TapeSeconds.Value * MediaTrack.SampleRate));
-        if (samples > 0)
+        if (samples > 0 && (Plugin.RecordMyAudio.Value || Plugin.RecordMyVoice.Value))
         {
             var pcm = new float[samples];
             int start = (_soundHead - samples + _sound.Length) % _sound.Length;
@@ -279,8 +282,9 @@ internal static class MediaRecorder
                     _phase += MediaTrack.SampleRate;
                     if (_phase < rate) continue;
                     _phase -= rate;
-                    // At most a second waits for the main thread; older sound is dropped.
-                    if (_heard.Count >= MediaTrack.SampleRate) _heard.Dequeue();
+                    // At most a tenth of a second waits for the main thread, so what was heard stays
+                    // in step with the picture even after a while with nobody taking it.
+                    if (_heard.Count >= MediaTrack.SampleRate / 10) _heard.Dequeue();
                     _heard.Enqueue((float)(_sum / _summed));
                     _sum = 0;
                     _summed = 0;

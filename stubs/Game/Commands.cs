@@ -50,8 +50,7 @@ public static class Commands
             case "menu":
                 return Menu(rest);
             default:
-                if (session != null) { session.World(line); return ""; }
-                var error = level.Apply(line);
+                var error = session != null ? session.World(line) : level.Apply(line);
                 return error == null ? "" : "? " + error;
         }
     }

@@ -41,7 +41,7 @@ public sealed class Session
     {
         var s = new Session(level);
         s._net = NetworkManager.StartHost(port);
-        s._net.CustomMessagingManager.RegisterNamedMessageHandler(MsgWorld, (_, r) => s.HostApply(ReadText(r)));
+        s._net.CustomMessagingManager.RegisterNamedMessageHandler(MsgWorld, (_, r) => s.Report(s.HostApply(ReadText(r))));
         s._net.OnClientConnectedCallback += s.Joined;
         s._net.OnClientDisconnectCallback += id => level.Round.ClientPlayerList.Remove(id);
         level.Round.ClientPlayerList[NetworkManager.ServerClientId] = 0;
@@ -66,19 +66,24 @@ public sealed class Session
         return s;
     }
 
-    /// <summary>A world command typed on this peer: it reaches every peer, this one through the host.</summary>
-    public void World(string line)
+    /// <summary>
+    /// A world command typed on this peer: it reaches every peer, this one through the host. On the
+    /// host the answer is what was wrong with it, or null; a client hears of that from the host.
+    /// </summary>
+    public string World(string line)
     {
-        if (_net.IsServer) HostApply(line);
-        else Send(NetworkManager.ServerClientId, MsgWorld, line);
+        if (_net.IsServer) return HostApply(line);
+        Send(NetworkManager.ServerClientId, MsgWorld, line);
+        return null;
     }
 
-    void HostApply(string line)
+    string HostApply(string line)
     {
         string error = _level.Apply(line);
-        if (error != null) { Report(error); return; }
+        if (error != null) return error;
         _log.Add(line);
         foreach (var id in _net.ConnectedClientsIds.Where(id => id != NetworkManager.ServerClientId)) Send(id, MsgWorld, line);
+        return null;
     }
 
     /// <summary>The newcomer takes the first free slot, hears what happened so far, and is in the game.</summary>
