@@ -43,6 +43,9 @@ public class LoadAndTerminalTests
         Assert.Contains("1. BOB  just now\n   mauling  [map]", list);
         Assert.Contains("2. BOB (2nd)  just now  << PLAYING\n   CRUSHED (crushing)  [map]", list);
         Assert.Contains("3. ALICE  just now\n   FALL (gravity)  [video+sound]", list);
+        // A name plays that player's newest tape.
+        World.Type("blackbox bob");
+        Assert.Equal(17, MonitorView.PlayingKey);
     }
 
     [Fact]

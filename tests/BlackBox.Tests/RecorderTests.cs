@@ -14,22 +14,31 @@ public class RecorderTests
     [Fact]
     public void DeathBecomesTapeOnceItsAfterWindowHasPassed()
     {
+        // Steps of 0.35 s sample every step, so the samples fall 15.05 s before the death and
+        // 3.15 s after it: inside the 0.2 s of slack that snapshots get, outside the exact window
+        // that events get.
+        static void Steps(int n)
+        {
+            for (int i = 0; i < n; i++) UnityEngine.Engine.Step(0.35f);
+        }
         World.Fresh();
-        World.Wait(16f);
+        Steps(10);
+        World.Run("flicker");
+        Steps(40);
         World.Run("hurt 1 20");
-        World.Wait(1f);
+        Steps(3);
         World.Run("kill 1 Mauling");
-        World.Wait(2.7f);
+        Steps(9);
         Assert.Empty(TapeStore.Tapes);
-        World.Wait(0.6f);
+        Steps(1);
 
         var tape = Assert.Single(TapeStore.Tapes);
         Assert.Equal(16, tape.Key);
         Assert.Equal("Bob", tape.VictimName);
-        // Snapshots relative to the death with 0.2 s of slack, events in the exact window.
-        Assert.All(tape.Snaps, s => Assert.InRange(s.Time, -15.2f, 3.2f));
-        Assert.True(tape.Snaps[0].Time < -14.7f && tape.Snaps[^1].Time > 2.7f);
-        Assert.All(tape.Events, e => Assert.InRange(e.Time, -15f, 3f));
+        Assert.Equal(-15.05f, tape.Snaps[0].Time, 0.01f);
+        Assert.Equal(3.15f, tape.Snaps[^1].Time, 0.01f);
+        // The flicker 15.4 s before the death is outside the exact window.
+        Assert.DoesNotContain(tape.Events, e => e.Type == EventType.LightsFlicker);
         Assert.Contains(tape.Events, e => e.Type == EventType.Death && e.Entity == 1 && e.Time == 0f);
         Assert.Contains(tape.Events, e => e.Type == EventType.Damage && e.Value == 20 && e.Time < -0.7f);
     }
