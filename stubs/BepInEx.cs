@@ -117,7 +117,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -225,18 +224,13 @@ namespace BepInEx.Configuration
             _value = defaultValue;
         }
 
-        public event EventHandler SettingChanged;
-
         /// <summary>Clamped through the acceptable values on every set.</summary>
         public T Value
         {
             get => _value;
             set
             {
-                var clamped = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
-                if (Equals(clamped, _value)) return;
-                _value = clamped;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
+                _value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
             }
         }
 

@@ -113,8 +113,6 @@ public static class Microphone
     /// </summary>
     public static bool Talking;
 
-    public static string[] devices => new[] { "Stand-in microphone" };
-
     public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
     {
         _clip = AudioClip.Create("Microphone", lengthSec * frequency, 1, frequency, false);
@@ -123,8 +121,6 @@ public static class Microphone
     }
 
     public static void End(string deviceName) => _clip = null;
-
-    public static bool IsRecording(string deviceName) => _clip != null;
 
     public static int GetPosition(string deviceName) => _clip == null ? 0 : (int)_position;
 

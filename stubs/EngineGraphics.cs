@@ -14,12 +14,12 @@ using System.Linq;
 namespace UnityEngine;
 
 public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
-public enum FilterMode { Point, Bilinear, Trilinear }
+public enum FilterMode { Point, Bilinear }
 public enum TextureWrapMode { Repeat, Clamp }
 public enum RenderTextureFormat { ARGB32 = 0 }
-public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
 public class Texture : Object
 {
@@ -140,7 +140,6 @@ public sealed class Camera : Behaviour
 {
     public bool orthographic { get; set; }
     public float orthographicSize { get; set; } = 5f;
-    public float fieldOfView { get; set; } = 60f;
     public float nearClipPlane { get; set; } = 0.3f;
     public float farClipPlane { get; set; } = 1000f;
     public int cullingMask { get; set; } = -1;

@@ -52,7 +52,6 @@ public struct Vector3
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
     public static Vector3 zero => new Vector3(0, 0, 0);
-    public static Vector3 one => new Vector3(1, 1, 1);
     public static Vector3 up => new Vector3(0, 1, 0);
     public static Vector3 forward => new Vector3(0, 0, 1);
     public float sqrMagnitude => x * x + y * y + z * z;
@@ -226,6 +225,4 @@ public static class Random
 
     /// <summary>An int from min up to but not including max.</summary>
     public static int Range(int min, int max) => max <= min ? min : Rng.Next(min, max);
-
-    public static float Range(float min, float max) => min + (float)Rng.NextDouble() * (max - min);
 }

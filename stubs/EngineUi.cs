@@ -47,7 +47,7 @@ namespace UnityEngine.UI
 
     public sealed class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
@@ -139,7 +139,6 @@ namespace UnityEngine.Rendering.HighDefinition
         BitArray128 _enabled;
 
         public void SetEnabled(FrameSettingsField field, bool value) => _enabled[(uint)field] = value;
-        public bool IsEnabled(FrameSettingsField field) => _enabled[(uint)field];
     }
 
     public sealed class HDAdditionalCameraData : MonoBehaviour
