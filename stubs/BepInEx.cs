@@ -272,12 +272,11 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        /// <summary>The value in the file when there is one that parses, else the default; clamped either way.</summary>
+        /// <summary>The value in the file, clamped, when there is one that parses; else the default.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
             if (_read.TryGetValue((section, key), out var text) && TryParse(text, typeof(T), out var parsed)) entry.BoxedValue = parsed;
-            else entry.Value = defaultValue;
             _entries.Add(entry);
             Save();
             return entry;

@@ -26,12 +26,11 @@ public static class Menu
 
     public static void AddSetting(string mod, ConfigEntryBase entry) => Registered.Add((mod, entry));
 
-    /// <summary>Sets the setting with that key (case ignored) from text; false when there is none.</summary>
-    public static bool Set(string key, string value)
+    /// <summary>Sets the setting with that key (case ignored) from text and gives it back; null when there is none.</summary>
+    public static ConfigEntryBase Set(string key, string value)
     {
-        var found = Registered.FirstOrDefault(r => string.Equals(r.Entry.Definition.Key, key, System.StringComparison.OrdinalIgnoreCase));
-        if (found.Entry == null) return false;
-        found.Entry.SetSerializedValue(value);
-        return true;
+        var entry = Registered.FirstOrDefault(r => string.Equals(r.Entry.Definition.Key, key, System.StringComparison.OrdinalIgnoreCase)).Entry;
+        entry?.SetSerializedValue(value);
+        return entry;
     }
 }

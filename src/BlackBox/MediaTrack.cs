@@ -35,7 +35,7 @@ internal sealed class MediaTrack
     /// <summary>The sound as a clip for the monitor's speaker.</summary>
     public AudioClip MakeClip()
     {
-        var clip = AudioClip.Create("BlackBoxTape", Mathf.Max(1, AudioSamples), 1, SampleRate, false);
+        var clip = AudioClip.Create("BlackBoxTape", AudioSamples, 1, SampleRate, false);
         clip.SetData(Adpcm4.Decode(Adpcm, AudioSamples), 0);
         return clip;
     }

@@ -80,8 +80,8 @@ public static class Commands
         int cut = rest.LastIndexOf(' ');
         if (cut < 0) return "? menu <key> <value>";
         string key = rest.Substring(0, cut).Trim(), value = rest.Substring(cut + 1);
-        if (!ModMenu.Menu.Set(key, value)) return $"? no setting '{key}'";
-        var entry = ModMenu.Menu.Settings.First(s => string.Equals(s.Entry.Definition.Key, key, StringComparison.OrdinalIgnoreCase)).Entry;
+        var entry = ModMenu.Menu.Set(key, value);
+        if (entry == null) return $"? no setting '{key}'";
         return $"{entry.Definition.Key} = {entry.GetSerializedValue()}";
     }
 

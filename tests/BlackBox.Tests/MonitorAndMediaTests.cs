@@ -179,7 +179,7 @@ public class MonitorAndMediaTests
         var keys = ModMenu.Menu.Settings.Where(s => s.Mod == "BlackBox").Select(s => s.Entry.Definition.Key).ToList();
         Assert.Equal(14, keys.Count);
         Assert.Contains("Record my voice", keys);
-        Assert.True(ModMenu.Menu.Set("Max tapes per day", "3"));
+        Assert.NotNull(ModMenu.Menu.Set("Max tapes per day", "3"));
         Assert.Equal(3, Plugin.MaxTapesPerDay.Value);
         ModMenu.Menu.Set("Seconds before death", "100");
         Assert.Equal(30f, Plugin.TapeSeconds.Value);

@@ -64,7 +64,8 @@ internal static class World
         Plugin.RecordMyView.Value = Plugin.RecordMyAudio.Value = Plugin.RecordMyVoice.Value = true;
         Plugin.VideoQuality.Value = "Low";
         MediaRecorder.MaxBytes = Net.MaxMediaBytes;
-        if (!Level.Round.mapScreen.mesh.sharedMaterials[1].name.EndsWith("On")) Level.Monitor.SwitchScreenButton();
+        var screen = Level.Monitor;
+        if (screen.mesh.sharedMaterials[screen.materialIndex] == screen.offScreenMat) screen.SwitchScreenButton();
         Run("spawn 0 Alice", "spawn 1 Bob", "spawn 2 Carol", "spawn 3 Dave", "move 0 0 0 0 0", "move 1 20 0 0", "move 2 0 0 20", "move 3 -20 0 0", "land");
         Wait(0.1f);
     }
