@@ -42,7 +42,8 @@ public static class Commands
             case "switch":
                 level.Monitor.SwitchRadarTargetForward(true);
                 return "";
-            case "power":
+            // A bare `power` is the monitor's button; `power on|off` is the world command.
+            case "power" when rest.Length == 0:
                 level.Monitor.SwitchScreenButton();
                 return "";
             case "monitor":
