@@ -1,9 +1,10 @@
 /*
  * Asks the Coroner plug-in, when it is loaded, for the text it keeps about a player's death.
- * BlackBox declares no dependency on it, so it is found by name among BepInEx's loaded plug-ins
- * and asked through reflection, with no compile-time reference: its plug-in object answers
- * GetCauseOfDeath(int playerIndex). Absent, answering nothing, or failing, it gives null, and the
- * tape shows the game's own cause.
+ * BlackBox declares no dependency on it, so it is found by its GUID among BepInEx's loaded plug-ins
+ * and asked through reflection, with no compile-time reference: the static class Coroner.API in
+ * its assembly answers GetCauseOfDeath(int playerId) with a cause, and StringifyCauseOfDeath(cause,
+ * null) turns that cause into text in the player's language. Absent, answering nothing, or failing,
+ * it gives null, and the tape shows the game's own cause.
  */
 using System;
 using BepInEx.Bootstrap;
@@ -12,21 +13,22 @@ namespace BlackBox;
 
 internal static class Coroner
 {
-    /// <summary>The plug-in's name in its BepInPlugin attribute.</summary>
-    private const string PluginName = "Coroner";
+    /// <summary>The plug-in's GUID in its BepInPlugin attribute.</summary>
+    private const string PluginGuid = "com.elitemastereric.coroner";
 
     /// <summary>The Coroner text for the death of the player in that slot, or null.</summary>
     public static string TryGetCause(int playerSlot)
     {
         try
         {
-            foreach (var info in Chainloader.PluginInfos.Values)
-            {
-                if (info.Metadata?.Name != PluginName || info.Instance == null) continue;
-                var ask = info.Instance.GetType().GetMethod("GetCauseOfDeath", [typeof(int)]);
-                var text = ask?.Invoke(info.Instance, [playerSlot])?.ToString();
-                return string.IsNullOrEmpty(text) ? null : text;
-            }
+            if (!Chainloader.PluginInfos.TryGetValue(PluginGuid, out var info) || info.Instance == null) return null;
+            var api = info.Instance.GetType().Assembly.GetType("Coroner.API");
+            var cause = api?.GetMethod("GetCauseOfDeath", [typeof(int)])?.Invoke(null, [playerSlot]);
+            if (cause == null) return null;
+            // A null Random lets Coroner pick its own wording.
+            var stringify = api.GetMethod("StringifyCauseOfDeath", [cause.GetType(), typeof(Random)]);
+            var text = stringify?.Invoke(null, [cause, null]) as string;
+            return string.IsNullOrEmpty(text) ? null : text;
         }
         catch (Exception e)
         {

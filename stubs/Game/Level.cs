@@ -248,7 +248,7 @@ public sealed class Level
     {
         if (p.isPlayerDead) return;
         int slot = Array.IndexOf(Players, p);
-        CoronerStandIn.CoronerPlugin.SetCauseOfDeath(slot, coronerText);
+        Coroner.API.SetCauseOfDeath(slot, coronerText == null ? null : new Coroner.AdvancedCauseOfDeath(coronerText));
         p.isPlayerDead = true;
         p.health = 0;
         p.causeOfDeath = cause;

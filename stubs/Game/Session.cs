@@ -137,7 +137,7 @@ public static class Loader
     {
         var types = new List<Type>();
         if (menu) types.Add(typeof(ModMenu.MenuPlugin));
-        if (coroner) types.Add(typeof(CoronerStandIn.CoronerPlugin));
+        if (coroner) types.Add(typeof(Coroner.CoronerPlugin));
         var plugin = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "BlackBox.dll"));
         types.AddRange(plugin.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null));
         foreach (var t in types)

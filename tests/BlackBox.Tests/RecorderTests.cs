@@ -178,15 +178,15 @@ public class RecorderTests
         Assert.Equal("FALL (Fell into a pit)", World.KillAndSeal("1", "Gravity", "Fell into a pit").CauseText);
 
         Plugin.ShowKiller.Value = false;
-        var coroner = Chainloader.PluginInfos["standin.coroner"];
-        Chainloader.PluginInfos.Remove("standin.coroner");
+        var coroner = Chainloader.PluginInfos["com.elitemastereric.coroner"];
+        Chainloader.PluginInfos.Remove("com.elitemastereric.coroner");
         try
         {
             Assert.Equal("gravity", World.KillAndSeal("2", "Gravity", "Fell off the catwalk").CauseText);
         }
         finally
         {
-            Chainloader.PluginInfos["standin.coroner"] = coroner;
+            Chainloader.PluginInfos["com.elitemastereric.coroner"] = coroner;
         }
     }
 }
