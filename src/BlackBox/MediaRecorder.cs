@@ -3,10 +3,10 @@
  * keeps a rolling window of the last Seconds-before-death of their first-person view (the gameplay
  * camera drawn into a small texture at the quality's size and rate, read back and stored as JPEG),
  * of what they hear (the listener's mix, folded to mono at 16 kHz) and of their own microphone while
- * they transmit. Each setting under Privacy switches its part off. When the local player dies the
- * window is cut at the death into a MediaTrack, kept for the local tape and sent to the other peers
- * at once; with nothing recorded the tape is marked as having no media instead. Leaving the level
- * drops the window and every kept track.
+ * they transmit. Each setting under Privacy switches its part off, and what it recorded before goes
+ * with it. When the local player dies the window is cut at the death into a MediaTrack, kept for
+ * the local tape and sent to the other peers at once; with nothing recorded the tape is marked as
+ * having no media instead. Leaving the level drops the window and every kept track.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -40,11 +40,16 @@ internal static class MediaRecorder
     /// <summary>
     /// The sound window as a ring of 16 kHz samples; the newest sample is the one just before
     /// _soundHead. Each tick appends the tick's length of sound, so the ring keeps time with the
-    /// game clock: 0.1 s of game time adds 1600 samples.
+    /// game clock: 0.1 s of game time adds 1600 samples. _soundTime is the game time of the newest
+    /// sample, the last tick on which the player was alive.
     /// </summary>
     private static float[] _sound = [];
     private static int _soundHead, _soundFilled;
     private static double _soundCarry;
+    private static float _soundTime;
+
+    /// <summary>Record my audio and Record my voice as the last tick took them.</summary>
+    private static bool _hadAudio, _hadVoice;
 
     private static AudioTap _tap;
     private static AudioClip _mic;
@@ -130,6 +135,12 @@ internal static class MediaRecorder
             _tap = StartOfRound.Instance.audioListener.gameObject.AddComponent<AudioTap>();
         if (voice) ReadMicrophone(local);
         else StopMicrophone();
+        // The ring mixes both parts, so a part switched off takes the whole ring with it; what the
+        // tap heard while Record my audio was off is thrown away before it is taken again.
+        if (SoundSwitchedOff()) _soundHead = _soundFilled = 0;
+        if (audio && !_hadAudio) while (_tap != null && _tap.TryTake(out _)) { }
+        _hadAudio = audio;
+        _hadVoice = voice;
 
         if (!audio && !voice)
         {
@@ -150,7 +161,11 @@ internal static class MediaRecorder
             _soundHead = (_soundHead + 1) % _sound.Length;
             if (_soundFilled < _sound.Length) _soundFilled++;
         }
+        _soundTime = Time.time;
     }
+
+    private static bool SoundSwitchedOff() =>
+        (_hadAudio && !Plugin.RecordMyAudio.Value) || (_hadVoice && !Plugin.RecordMyVoice.Value);
 
     /// <summary>New microphone samples since the last read, kept only while the player transmits.</summary>
     private static void ReadMicrophone(GameNetcodeStuff.PlayerControllerB local)
@@ -201,13 +216,15 @@ internal static class MediaRecorder
             track.FrameTimes.Add(f.Time - now);
         }
         int samples = Mathf.Min(_soundFilled, (int)(Plugin.TapeSeconds.Value * MediaTrack.SampleRate));
-        if (samples > 0 && (Plugin.RecordMyAudio.Value || Plugin.RecordMyVoice.Value))
+        if (samples > 0 && !SoundSwitchedOff())
         {
             var pcm = new float[samples];
             int start = (_soundHead - samples + _sound.Length) % _sound.Length;
             for (int i = 0; i < samples; i++) pcm[i] = _sound[(start + i) % _sound.Length];
             track.AudioSamples = samples;
-            track.AudioStart = -samples / (float)MediaTrack.SampleRate;
+            // The sound ends at the last tick the player was alive, which may be a map sample before
+            // the death is seen: ending 0.2 s before it at 5 samples a second, 15 s start at -15.2.
+            track.AudioStart = _soundTime - now - samples / (float)MediaTrack.SampleRate;
             track.Adpcm = Adpcm4.Encode(pcm);
         }
         ClearWindow();

@@ -115,7 +115,6 @@ public class MonitorAndMediaTests
         Assert.True(m.FrameTimes[0] < -14.8f && m.FrameTimes[^1] > -0.35f);
         Assert.InRange(m.Frames.Count, 215, 235);
         Assert.Equal(15 * 16000, m.AudioSamples);
-        Assert.Equal(-15f, m.AudioStart, 0.01f);
         // The voice sounds throughout, the mine from half a second before the death.
         var pcm = Adpcm4.Decode(m.Adpcm, m.AudioSamples);
         Assert.InRange(pcm.Take(16000).Max(), 0.1f, 0.4f);
@@ -127,6 +126,33 @@ public class MonitorAndMediaTests
         Assert.Contains("image VideoImg shows Texture2D 320x192", screen);
         Assert.Contains("line Wave of ", screen);
         Assert.Contains("speaker plays BlackBoxTape", screen);
+    }
+
+    [Fact]
+    public void VoiceSwitchedOffLeavesTheTapeEvenWhenRecordedBefore()
+    {
+        // Switched off right at the death, then half a second (some ticks) before it.
+        foreach (float gap in new[] { 0f, 0.5f })
+        {
+            World.Fresh();
+            World.Run("talk 0 on");
+            World.Wait(2f);
+            Plugin.RecordMyVoice.Value = false;
+            World.Wait(gap);
+            var m = World.KillAndSeal("0", "Mauling").Media;
+            Assert.All(Adpcm4.Decode(m.Adpcm, m.AudioSamples), s => Assert.InRange(s, -0.01f, 0.01f));
+        }
+    }
+
+    [Fact]
+    public void SoundEndsAtTheLastStepThePlayerWasAlive()
+    {
+        // At 5 map samples a second the death is seen up to 0.2 s after the kill, on a later step.
+        World.Fresh();
+        World.Wait(2f);
+        float alive = UnityEngine.Time.time;
+        var tape = World.KillAndSeal("0", "Mauling");
+        Assert.Equal(alive - tape.RealDeathTime, tape.Media.AudioStart + tape.Media.AudioSamples / 16000f, 0.01f);
     }
 
     [Fact]
