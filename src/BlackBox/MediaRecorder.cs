@@ -142,12 +142,8 @@ internal static class MediaRecorder
         _hadAudio = audio;
         _hadVoice = voice;
 
-        if (!audio && !voice)
-        {
-            // Nothing of the sound is wanted, so none of what came before may stay either.
-            _soundHead = _soundFilled = 0;
-            return;
-        }
+        // Nothing of the sound is wanted; what came before went with the setting that switched off.
+        if (!audio && !voice) return;
 
         _soundCarry += Time.deltaTime * MediaTrack.SampleRate;
         int n = (int)_soundCarry;
