@@ -84,7 +84,7 @@ static class Net
 
     /// <summary>
     /// Keyed by tape key; each sender has at most one entry, because OnMediaBegin drops a sender's
-    /// unfinished tape when that sender begins another.
+    /// unfinished tape when that sender begins another, and drops the tapes of senders who have left.
     /// </summary>
     private static readonly System.Collections.Generic.Dictionary<int, Incoming> _incoming = [];
 
@@ -473,8 +473,14 @@ static class Net
         {
             // This sender's entries are removed rather than counted, so a new begin replaces its
             // unfinished tape; with two 8 MiB downloads from others in flight, at most 8 MiB more
-            // fits.
-            if (pair.Value.From == sender) stale.Add(pair.Key); else total += pair.Value.Data.Length;
+            // fits. So are those of a client that left mid-upload, as in Pump: they will never
+            // finish, and would otherwise hold the cap until networking stops.
+            if (pair.Value.From == sender
+                || (pair.Value.From != NetworkManager.ServerClientId && !NetworkManager.Singleton.ConnectedClientsIds.Contains(pair.Value.From)))
+            {
+                stale.Add(pair.Key);
+            }
+            else total += pair.Value.Data.Length;
         }
         foreach (var k in stale)
         {

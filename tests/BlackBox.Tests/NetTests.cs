@@ -65,7 +65,7 @@ public class NetTests
     }
 
     [Fact]
-    public void BeginsThatAreEmptyTooLargeNotTheSendersOrPastTheCapAreRefused()
+    public void BeginsThatAreEmptyTooLargeOrNotTheSendersAreRefusedAndALeaversDownloadNoLongerCounts()
     {
         HostWithTapes();
         var bob = Join();
@@ -78,7 +78,8 @@ public class NetTests
         Assert.Equal(0, TapeStore.Get(32).MediaExpectedBytes);
 
         // Bob leaves mid-download and comes back as a new client in his old slot: his first
-        // 8 MiB still count, so with Carol's 8 MiB in flight too, Dave's begin is past 24 MiB.
+        // 8 MiB no longer count, so with his new 8 MiB and Carol's in flight, Dave's 8 MiB just
+        // fits under the 24 MiB cap.
         bob.Begin(16, Net.MaxMediaBytes);
         Settle();
         Assert.Equal(Net.MaxMediaBytes, TapeStore.Get(16).MediaExpectedBytes);
@@ -90,9 +91,9 @@ public class NetTests
         Settle();
         Assert.Equal(Net.MaxMediaBytes, TapeStore.Get(32).MediaExpectedBytes);
         using var dave = Join();
-        dave.Begin(48, 1000);
+        dave.Begin(48, Net.MaxMediaBytes);
         Settle();
-        Assert.Equal(0, TapeStore.Get(48).MediaExpectedBytes);
+        Assert.Equal(Net.MaxMediaBytes, TapeStore.Get(48).MediaExpectedBytes);
     }
 
     [Fact]
