@@ -14,13 +14,13 @@ public static class Alerts
 		{
 			switch (e.Type)
 			{
-				case EvType.BlueScreen or EvType.UnexpectedReset when s.CrashOn && now - (e.BootTs ?? e.Ts) < 43_200_000: // Blue screen, reset: 12h
+				case EvType.BlueScreen or EvType.Unexpected when s.CrashOn && now - (e.BootTs ?? e.Ts) < 43_200_000: // Blue screen, reset: 12h
 					db.AddAlert("crash:" + e.Id, 2, e.Type == EvType.BlueScreen
 						? "The PC stopped with a blue screen" : "The PC shut down unexpectedly",
 						Describe.Sentence(e), 0, e.Id);
 					break;
 
-				case EvType.HardwareError when s.HardwareOn && now - (e.LastTs ?? e.Ts) < 3_600_000: // Hardware error: 1h
+				case EvType.Hardware when s.HardwareOn && now - (e.LastTs ?? e.Ts) < 3_600_000: // Hardware error: 1h
 					db.AddAlert("hardware:" + e.Id, 2, "A hardware error was logged",
 						e.Title + (e.Count > 1 ? $" ({e.Count} times today)" : "") +
 						". Open Blackbox to see which component.", 6 * 3_600_000L, e.Id); // 6h

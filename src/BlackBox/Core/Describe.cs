@@ -8,7 +8,7 @@ public static class Describe
 	{
 		EvType.BlueScreen => Reference.StopName(e.Code) ??
 			(e.Code != null ? "Stop code " + e.Code : "Stop code not recorded"),
-		EvType.UnexpectedReset => "Windows stopped without shutting down",
+		EvType.Unexpected => "Windows stopped without shutting down",
 		EvType.AppCrash or EvType.AppHang => e.App ?? "Unknown program",
 		_ => e.Title ?? "Not named",
 	};
@@ -17,10 +17,10 @@ public static class Describe
 	public static string Headline(EventRow e) => e.Type switch
 	{
 		EvType.BlueScreen      => "Blue screen: " + Subject(e),
-		EvType.UnexpectedReset => "Unexpected shutdown",
+		EvType.Unexpected      => "Unexpected shutdown",
 		EvType.AppCrash        => Subject(e) + " crashed",
 		EvType.AppHang         => Subject(e) + " stopped responding",
-		EvType.HardwareError   => e.Title ?? "Hardware error",
+		EvType.Hardware        => e.Title ?? "Hardware error",
 		EvType.UpdateFailure   => "Update failed: " + Subject(e),
 		_ => (e.Detail?.StartsWith("Removal") == true ? "Removal failed: " : "Install failed: ") + Subject(e),
 	};
@@ -47,7 +47,7 @@ public static class Describe
 	public static string Module(EventRow e) => e.Type switch
 	{
 		EvType.BlueScreen => e.Culprit ?? "Cause not determined",
-		EvType.UnexpectedReset => "",
+		EvType.Unexpected => "",
 		EvType.AppCrash => e.Module ?? "",
 		_ => ""
 	};
@@ -72,7 +72,7 @@ public static class Describe
 				(Reference.StopName(e.Code) is { } cause
 					? $"{cause} ({e.Code})" : e.Code ?? "no stop code recorded") +
 				(e.Culprit != null ? $", in {e.Culprit}." : "."),
-			EvType.UnexpectedReset =>
+			EvType.Unexpected =>
 				e.Approx
 					? "Windows stopped without shutting down properly " + stamp + ": a power cut, a freeze or a held power button."
 					: "Windows was last running " + stamp + " and did not shut down properly: " +
@@ -86,7 +86,7 @@ public static class Describe
 	{
 		EvType.AppCrash or EvType.AppHang => e.App,
 		EvType.BlueScreen => e.Culprit,
-		EvType.HardwareError => e.Title,
+		EvType.Hardware => e.Title,
 		_ => null
 	};
 }

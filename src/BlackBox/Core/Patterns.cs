@@ -76,7 +76,7 @@ public static class Patterns
 	// group with the most faults recorded against it.
 	public static Group? TopOffender(IEnumerable<EventRow> events) =>
 		By(events.Where(e => e.Type is EvType.AppCrash or EvType.AppHang
-			or EvType.BlueScreen or EvType.HardwareError),
+			or EvType.BlueScreen or EvType.Hardware),
 			Describe.Offender,
 			g => EvType.Plural(g.GroupBy(e => e.Type).OrderByDescending(t => t.Count()).First().Key).ToLowerInvariant()).FirstOrDefault();
 }
