@@ -57,7 +57,11 @@ public static class Demo
             // faulting modules, codes and offsets per program
             var appCrashDays = new[] { 1, 1, 2, 4, 4, 4, 6, 9, 12, 13, 17, 21, 21, 26, 30, 37, 44, 45, 52, 61, 66, 75, 89, 97, 110, 126, 140, 151, 163 };
             foreach (var d in appCrashDays)
-                AppCrash(d, 9 + rnd.Next(12), "FrameStudio.exe", "8.2.1.0", rnd.Next(4) == 0 ? "ntdll.dll" : "fxrender.dll", rnd.Next(4) == 0 ? "10.0.19041.5915" : "8.2.1.0", rnd.Next(5) == 0 ? "0xC0000409" : "0xC0000005", "0x" + rnd.Next(4096, 1048575).ToString("x"));
+            {
+                // One draw for the module and its version, so a system module carries Windows' version
+                var inWindows = rnd.Next(4) == 0;
+                AppCrash(d, 9 + rnd.Next(12), "FrameStudio.exe", "8.2.1.0", inWindows ? "ntdll.dll" : "fxrender.dll", inWindows ? "10.0.19041.5915" : "8.2.1.0", rnd.Next(5) == 0 ? "0xC0000409" : "0xC0000005", "0x" + rnd.Next(4096, 1048575).ToString("x"));
+            }
             foreach (var d in new[] { 3, 19, 40, 41, 77, 118, 149 })
                 AppCrash(d, 10 + rnd.Next(11), "LumenNotes.exe", "4.1.0.0", "KERNELBASE.dll", "10.0.19041.5915", "0xE0434352", "0x" + rnd.Next(65536, 262143).ToString("x"));
             foreach (var d in new[] { 7, 23, 54, 92, 133 })
@@ -68,7 +72,11 @@ public static class Demo
                 AppCrash(d, 8, "explorer.exe", "10.0.19041.5915", "shellview.dll", "2.3.0.0", "0xC0000374", "0x" + woj.ToString("x"));
             }
             foreach (var d in new[] { 2, 5, 16, 31, 48, 70, 71, 104, 137 })
-                AppHang(d, 10 + rnd.Next(10), rnd.Next(3) == 0 ? "LumenNotes.exe" : "FrameStudio.exe", rnd.Next(3) == 0 ? "4.1.0.0" : "8.2.1.0");
+            {
+                // One draw for the program and its version, so each hang names a version it has
+                var lumen = rnd.Next(3) == 0;
+                AppHang(d, 10 + rnd.Next(10), lumen ? "LumenNotes.exe" : "FrameStudio.exe", lumen ? "4.1.0.0" : "8.2.1.0");
+            }
             foreach (var d in new[] { 14, 63 })
                 AppHang(d, 21, "OrbitGame.exe", "1.14.2.0");
 

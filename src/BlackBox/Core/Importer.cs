@@ -62,6 +62,10 @@ public static class Importer
     /// <summary>Whether a name is an installed driver, remembered, since this is asked of thousands of names.</summary>
     static readonly Dictionary<string, bool> DriverNames = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Set when a log could not be read in this run, so the cursor stays where it was and the next run
+    /// reads that span again rather than taking the failure for an empty log.</summary>
+    static bool readFailed;
+
     sealed class Cursor
     {
         public long Ts { get; set; }
@@ -81,6 +85,7 @@ public static class Importer
         var st = new ImportStats();
         var c = new Ctx(db, st);
         long start = Fmt.Now;
+        readFailed = false;
         long since = full ? 0 : Math.Max(0, (db.GetState<Cursor>("cursor")?.Ts ?? 0) - 2 * 3600000);
         var evs = new List<Ev>();
 
@@ -125,7 +130,7 @@ public static class Importer
         try { ImportChanges(db, since, rel); } catch (Exception e) { Log.Write("Import of changes: " + e.Message); }
         try { ImportContext(db); } catch (Exception e) { Log.Write("Import of earlier warnings: " + e.Message); }
 
-        db.SetState("cursor", new Cursor { Ts = start });
+        if (!readFailed) db.SetState("cursor", new Cursor { Ts = start });
         st.TookMs = sw.ElapsedMilliseconds;
         return st;
     }
@@ -154,7 +159,7 @@ public static class Importer
     static List<Ev> Read(string log, string[] providers, int[] ids, long since, bool messages = false)
     {
         try { return EventLogs.Read(log, EventLogs.Q(providers, ids, since), messages, int.MaxValue); }
-        catch (Exception e) { Log.Write($"Reading {providers[0]} from the {log} log: {e.Message}"); return []; }
+        catch (Exception e) { Log.Write($"Reading {providers[0]} from the {log} log: {e.Message}"); readFailed = true; return []; }
     }
 
     static void Dispatch(Ctx c, Ev ev)

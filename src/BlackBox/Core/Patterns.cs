@@ -27,7 +27,7 @@ public static class Patterns
 		By(events.Where(e => e.Type is EvType.AppCrash or EvType.AppHang),
 			e => e.App, g =>
 			{
-				int crashes = g.Count(e => e.Type == EvType.AppCrash), hangs = g.Count() - crashes;
+				int crashes = g.Where(e => e.Type == EvType.AppCrash).Sum(e => e.Count), hangs = g.Sum(e => e.Count) - crashes;
 				return string.Join(", ", new[]
 				{
 					crashes <= 0 ? null : $"{crashes} crash{(crashes == 1 ? "" : "es")}",
@@ -78,5 +78,5 @@ public static class Patterns
 		By(events.Where(e => e.Type is EvType.AppCrash or EvType.AppHang
 			or EvType.BlueScreen or EvType.Hardware),
 			Describe.Offender,
-			g => EvType.Plural(g.GroupBy(e => e.Type).OrderByDescending(t => t.Count()).First().Key).ToLowerInvariant()).FirstOrDefault();
+			g => EvType.Plural(g.GroupBy(e => e.Type).OrderByDescending(t => t.Sum(e => e.Count)).First().Key).ToLowerInvariant()).FirstOrDefault();
 }

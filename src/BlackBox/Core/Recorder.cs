@@ -43,7 +43,9 @@ public sealed class Recorder
                 bool dbEmpty = !Status.Imported && db.Count("events") == 0;
                 Status = Status with { Text = dbEmpty ? "Reading Windows' logs for the first time…" : "Reading Windows' logs…", Busy = true };
                 var full = _full || dbEmpty;
-                _full = false;
+                // Cleared only when this run is full: a Wake(full) landing after the read then
+                // either stays set or is answered by the full import that follows.
+                if (full) _full = false;
                 var stats = Importer.Run(db, full);
                 Revision++;
 

@@ -97,7 +97,7 @@ public sealed class OverviewPage : PageBase
             crashList.Count == 0
                 ? "No blue screens, app crashes or freezes"
                 : string.Join(" · ", crashList.GroupBy(e => e.Type).OrderBy(g => g.Key)
-                      .Select(g => g.Count() + " " + (g.Count() == 1 ? EvType.Name(g.Key) : EvType.Plural(g.Key)).ToLowerInvariant())));
+                      .Select(g => g.Sum(e => e.Count) + " " + (g.Sum(e => e.Count) == 1 ? EvType.Name(g.Key) : EvType.Plural(g.Key)).ToLowerInvariant())));
 
         var lastIndex = hist.Stability.LastOrDefault();
         if (lastIndex != null)
