@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace BlackBox
 {
-    [BepInPlugin("zenlebex.lethalcompany.blackbox", "BlackBox", "0.1.4")]
+    [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, PluginInfo.Version)]
     [BepInDependency("zenlebex.lethalcompany.modmenu", BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
@@ -21,7 +21,7 @@ namespace BlackBox
         /// Its id matches the plugin GUID. PatchAll below applies every [HarmonyPatch] class in
         /// this assembly through it, EventPatches included.
         /// </summary>
-        private readonly Harmony _harmony = new Harmony("zenlebex.lethalcompany.blackbox");
+        private readonly Harmony _harmony = new Harmony(PluginInfo.Guid);
 
         /// <summary>
         /// Assigned first in Awake so every later step can log. Other classes log through this
@@ -116,7 +116,7 @@ namespace BlackBox
                 MenuHooks.Register();
             }
 
-            Log.LogInfo("BlackBox 0.1.4 loaded.");
+            Log.LogInfo($"{PluginInfo.Name} {PluginInfo.Version} loaded.");
         }
 
         /// <summary>
