@@ -208,7 +208,7 @@ namespace BlackBox
             if (Sample(_tape, _tape.VictimId, t, out var st))
             {
                 FocusPos = st.Pos;
-                FocusInside = (st.Flags & 1) != 0;
+                FocusInside = (st.Flags & StateFlags.Inside) != 0;
             }
         }
 
@@ -779,11 +779,11 @@ namespace BlackBox
             // The victim's sample sets the reference layer and height; if there is no sample, v
             // keeps its default value.
             Sample(tape, tape.VictimId, t, out var v);
-            bool victimInside = (v.Flags & 1) != 0;
+            bool victimInside = (v.Flags & StateFlags.Inside) != 0;
             foreach (var ent in tape.Entities.Values)
             {
                 if (!Sample(tape, ent.Id, t, out var st)) continue;
-                bool inside = (st.Flags & 1) != 0;
+                bool inside = (st.Flags & StateFlags.Inside) != 0;
                 if (inside != victimInside) continue;           // different level layer
                 // Entities more than 6 units above or below the victim are skipped, as being on
                 // another floor.
@@ -800,10 +800,10 @@ namespace BlackBox
                 icon.Root.anchoredPosition = p;
 
                 bool isVictim = ent.Id == tape.VictimId;
-                bool held = (st.Flags & 2) != 0;
-                // Enemies are red, held entities (flag bit 2) grey, the victim light blue and
+                bool dead = (st.Flags & StateFlags.Dead) != 0;
+                // Enemies are red, dead players (flag bit 2) grey, the victim light blue and
                 // other players blue. The victim's dot is 22 px against 18 for the others.
-                Color c = ent.Kind == EntityKind.Enemy ? Red : held ? Grey : isVictim ? new Color(0.55f, 0.85f, 1f) : Blue;
+                Color c = ent.Kind == EntityKind.Enemy ? Red : dead ? Grey : isVictim ? new Color(0.55f, 0.85f, 1f) : Blue;
                 float d = ent.Kind == EntityKind.Enemy ? 18 : isVictim ? 22 : 18;
                 icon.Dot.color = c; icon.Dot.rectTransform.sizeDelta = new Vector2(d, d);
                 // The ring marks the victim, or an enemy within 4 units of the victim.
@@ -811,7 +811,7 @@ namespace BlackBox
                     Vector3.Distance(st.Pos, v.Pos) < 4f));
                 icon.Ring.color = ent.Kind == EntityKind.Enemy ? Red : Color.white;
                 icon.Ring.rectTransform.sizeDelta = new Vector2(d * 2.2f, d * 2.2f);
-                icon.Arrow.gameObject.SetActive(ent.Kind == EntityKind.Player && !held);
+                icon.Arrow.gameObject.SetActive(ent.Kind == EntityKind.Player && !dead);
                 // The facing arrow points from the dot toward the projection of a point one unit
                 // ahead along the yaw, and it sits 0.75 of the dot size from the centre.
                 if (ent.Kind == EntityKind.Player &&
@@ -821,7 +821,7 @@ namespace BlackBox
                     icon.Arrow.rectTransform.localRotation = Quaternion.Euler(0, 0, -Mathf.Atan2(d2.x, d2.y) * Mathf.Rad2Deg);
                     icon.Arrow.rectTransform.anchoredPosition = d2.normalized * (d * 0.75f);
                 }
-                icon.Label.text = held ? ent.Name.ToUpperInvariant() + "  X" : ent.Name.ToUpperInvariant();
+                icon.Label.text = dead ? ent.Name.ToUpperInvariant() + "  X" : ent.Name.ToUpperInvariant();
                 icon.Label.color = c;
 
                 // The trail covers the last 3 seconds, with points relative to the icon and the
@@ -1150,8 +1150,8 @@ namespace BlackBox
                 float b = -_tape.Before + span * (i + 1) / cols;
                 // Column times become sample indices at 16000 per second counted from AudioStart,
                 // clamped to the decoded length, so columns outside the recording stay flat.
-                int s0 = Mathf.Clamp((int)((a - m.AudioStart) * 16000f), 0, pcm.Length);
-                int s1 = Mathf.Clamp((int)((b - m.AudioStart) * 16000f), 0, pcm.Length);
+                int s0 = Mathf.Clamp((int)((a - m.AudioStart) * MediaTrack.SampleRate), 0, pcm.Length);
+                int s1 = Mathf.Clamp((int)((b - m.AudioStart) * MediaTrack.SampleRate), 0, pcm.Length);
                 float peak = 0;
                 for (int k = s0; k < s1; k++) peak = Mathf.Max(peak, Mathf.Abs(pcm[k]));
                 float x = s.x * i / cols;

@@ -267,10 +267,10 @@ namespace BlackBox
 
                 // Bit flags: 1 inside the building, 2 dead, 4 crouching, 8 in the ship room.
                 byte flags = 0;
-                if (p.isInsideFactory) flags |= 1;
-                if (p.isPlayerDead) flags |= 2;
-                if (p.isCrouching) flags |= 4;
-                if (p.isInHangarShipRoom) flags |= 8;
+                if (p.isInsideFactory) flags |= StateFlags.Inside;
+                if (p.isPlayerDead) flags |= StateFlags.Dead;
+                if (p.isCrouching) flags |= StateFlags.Crouching;
+                if (p.isInHangarShipRoom) flags |= StateFlags.InShip;
 
                 // Health is clamped to 0 to 255 to fit a byte.
                 Add(snap, i, pos, p.transform.eulerAngles.y, flags, (byte)Mathf.Clamp(p.health, 0, 255));
@@ -284,7 +284,7 @@ namespace BlackBox
                 // An item counts as dropped only when the held object changed and the previous one
                 // is neither pocketed nor held by anyone, so switching slots does not log a drop.
                 if (!p.isPlayerDead && _lastHeld[i] != null && held != _lastHeld[i]
-                    && _lastHeld[i] != null && !_lastHeld[i].isPocketed && !_lastHeld[i].isHeld)
+                    && !_lastHeld[i].isPocketed && !_lastHeld[i].isHeld)
                     Push(EventType.ItemDropped, _lastHeld[i].transform.position, i, 0);
                 _lastHeld[i] = held;
 
@@ -334,7 +334,7 @@ namespace BlackBox
                             Name = e.enemyType != null ? e.enemyType.enemyName : e.name
                         };
                     // Flag bit 1 means inside, matching the player inside bit.
-                    byte flags = (byte)(e.isOutside ? 0 : 1);
+                    byte flags = e.isOutside ? (byte)0 : StateFlags.Inside;
                     Add(snap, id, e.transform.position, e.transform.eulerAngles.y, flags, 0);
                 }
             }
