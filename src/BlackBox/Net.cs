@@ -37,11 +37,11 @@ static class Net
     /// Shared prefix that keeps these message names apart from any other named messages on the same
     /// manager.
     /// </summary>
-    private const string P = "zenlebex.blackbox.";
-    private const string MsgPlayReq = P + "playreq", MsgPlay = P + "play";
-    private const string MsgStopReq = P + "stopreq", MsgStop = P + "stop";
-    private const string MsgLayoutReq = P + "layoutreq", MsgLayout = P + "layout";
-    private const string MsgMediaBegin = P + "mbegin", MsgMediaChunk = P + "mchunk", MsgMediaNone = P + "mnone";
+    private const string Prefix = "zenlebex.blackbox.";
+    private const string MsgPlayReq = Prefix + "playreq", MsgPlay = Prefix + "play";
+    private const string MsgStopReq = Prefix + "stopreq", MsgStop = Prefix + "stop";
+    private const string MsgLayoutReq = Prefix + "layoutreq", MsgLayout = Prefix + "layout";
+    private const string MsgMediaBegin = Prefix + "mbegin", MsgMediaChunk = Prefix + "mchunk", MsgMediaNone = Prefix + "mnone";
 
     /// <summary>
     /// Every name registered below; EnsureRegistered unregisters all of them before registering, so
@@ -86,7 +86,7 @@ static class Net
     /// Keyed by tape key; each sender has at most one entry, because OnMediaBegin drops a sender's
     /// unfinished tape when that sender begins another, and drops the tapes of senders who have left.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<int, Incoming> _incoming = [];
+    private static readonly Dictionary<int, Incoming> _incoming = [];
 
     public static bool IsHost
     {
@@ -227,8 +227,8 @@ static class Net
         reader.ReadValueSafe(out byte layout);
 
         // Optional tail: the start time and the window; without it the local tape decides.
-        float b = (TapeStore.Get(key))?.Before ?? Plugin.TapeSeconds.Value,
-              a = (TapeStore.Get(key))?.After ?? Plugin.AfterSeconds.Value;
+        float b = TapeStore.Get(key)?.Before ?? Plugin.TapeSeconds.Value,
+              a = TapeStore.Get(key)?.After ?? Plugin.AfterSeconds.Value;
         float elapsed = 0f;
         // TryBeginRead checks that the 20-byte tail (one double, two floats) is present, which
         // also covers the unchecked ReadValue calls after it; a message without the tail keeps
@@ -310,7 +310,7 @@ static class Net
     /// Holds pieces for every destination in FIFO order, so a tape's begin always reaches a peer
     /// before that tape's chunks.
     /// </summary>
-    private static readonly System.Collections.Generic.Queue<Out> _queue = [];
+    private static readonly Queue<Out> _queue = [];
     /// <summary>
     /// Bytes that may be sent now; refilled in Pump from real elapsed time and reset to zero
     /// whenever the queue empties, so idle time never banks.

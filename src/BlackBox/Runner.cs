@@ -118,7 +118,7 @@ internal static class UiKit
             return Mathf.Abs(x) < halfWidth && y > -0.9f && y < 0.95f ? 1f : 0f;
         });
 
-    static Sprite MakeSprite(int n, System.Func<float, float, float> alpha)
+    static Sprite MakeSprite(int n, Func<float, float, float> alpha)
     {
         var tex = new Texture2D(n, n, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
         var px = new Color32[n * n];

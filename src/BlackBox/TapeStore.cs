@@ -24,7 +24,7 @@ internal static class TapeStore
     /// </summary>
     public static readonly List<Tape> Tapes = [];
 
-    // Media can reach us before its morgue packet: the victim's client streams it as soon as it measures
+    // Media can reach us before its tape: the victim's client streams it as soon as it measures
     // it, and on a dying client that is immediate, so it can win the race by a frame or more.
     static readonly Dictionary<int, MediaTrack> _earlyMedia = [];
 
