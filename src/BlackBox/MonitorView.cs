@@ -817,9 +817,9 @@ namespace BlackBox
                 if (ent.Kind == EntityKind.Player &&
                     Project(cam, size, st.Pos + Quaternion.Euler(0, st.Yaw, 0) * Vector3.forward, out var fwd))
                 {
-                    var d2 = fwd - p;
-                    icon.Arrow.rectTransform.localRotation = Quaternion.Euler(0, 0, -Mathf.Atan2(d2.x, d2.y) * Mathf.Rad2Deg);
-                    icon.Arrow.rectTransform.anchoredPosition = d2.normalized * (d * 0.75f);
+                    var ahead = fwd - p;
+                    icon.Arrow.rectTransform.localRotation = Quaternion.Euler(0, 0, -Mathf.Atan2(ahead.x, ahead.y) * Mathf.Rad2Deg);
+                    icon.Arrow.rectTransform.anchoredPosition = ahead.normalized * (d * 0.75f);
                 }
                 icon.Label.text = dead ? ent.Name.ToUpperInvariant() + "  X" : ent.Name.ToUpperInvariant();
                 icon.Label.color = c;
