@@ -14,19 +14,19 @@ public static class Alerts
 		{
 			switch (e.Type)
 			{
-				case EvType.BlueScreen or EvType.Unexpected when s.CrashOn && now - (e.BootTs ?? e.Ts) < 43_200_000: // Blue screen, reset: 12h
+				case EvType.BlueScreen or EvType.Unexpected when s.CrashOn && now - (e.BootTs ?? e.Ts) < 12 * Fmt.Hour: // Blue screen, reset: 12h
 					db.AddAlert("crash:" + e.Id, 2, e.Type == EvType.BlueScreen
 						? "The PC stopped with a blue screen" : "The PC shut down unexpectedly",
 						Describe.Sentence(e), 0, e.Id);
 					break;
 
-				case EvType.Hardware when s.HardwareOn && now - (e.LastTs ?? e.Ts) < 3_600_000: // Hardware error: 1h
+				case EvType.Hardware when s.HardwareOn && now - (e.LastTs ?? e.Ts) < Fmt.Hour: // Hardware error: 1h
 					db.AddAlert("hardware:" + e.Id, 2, "A hardware error was logged",
 						e.Title + (e.Count > 1 ? $" ({e.Count} times today)" : "") +
-						". Open Blackbox to see which component.", 6 * 3_600_000L, e.Id); // 6h
+						". Open Blackbox to see which component.", 6 * Fmt.Hour, e.Id); // 6h
 					break;
 
-				case EvType.AppCrash when s.AppOn && e.App != null && now - e.Ts <= 3_600_000: // Liveness: 1h
+				case EvType.AppCrash when s.AppOn && e.App != null && now - e.Ts <= Fmt.Hour: // Liveness: 1h
 				{
 					// Counted for the local day the crash fell on; the key
 					// carries that day.
@@ -39,7 +39,7 @@ public static class Alerts
 						db.AddAlert("app:" + e.App!.ToLowerInvariant() + ":" + Codes.Day(e.Ts),
 							1, e.App + " keeps crashing",
 							$"{e.App} has crashed {today} times today. Open Blackbox to see " +
-							"what the crashes have in common.", 24 * 3_600_000L, e.Id); // 1d
+							"what the crashes have in common.", Fmt.Day, e.Id); // 1d
 					break;
 				}
 			}

@@ -32,7 +32,7 @@ public sealed class Hist
 		Events.Where(e => e.Ts >= from && e.Ts <= to && Match(e, type));
 
 	public static bool Match(EventRow e, int type) =>
-		type == 0 || e.Type == type || type == EvType.UpdateFailure && e.Type == EvType.UpdateFile;
+		type == 0 || e.Type == type || type == EvType.FailedUpdate && e.Type == EvType.UpdateFile;
 
 	// The blue screen the diagnosis is about: the newest one in a list that is
 	// already ordered oldest-first.
@@ -40,5 +40,5 @@ public sealed class Hist
 
 	// What changed in the days before something, newest first.
 	public List<ChangeRow> ChangesBefore(long ts, int days = 7) =>
-		Changes.Where(c => c.Ts <= ts && c.Ts >= ts - days * 86_400_000L).OrderByDescending(c => c.Ts).ToList();
+		Changes.Where(c => c.Ts <= ts && c.Ts >= ts - days * Fmt.Day).OrderByDescending(c => c.Ts).ToList();
 }

@@ -113,7 +113,7 @@ public static class Report
         var counts = EvType.All.Select(t => (Type: t, N: events.Where(e => e.Type == t).Sum(e => e.Count))).Where(p => p.N > 0).ToList();
         s.Para(counts.Count == 0 ? "Nothing on record in this period." : string.Join("  |  ", counts.Select(p => $"{EvType.Plural(p.Type)}: {p.N:N0}")), 2, 9.5);
 
-        var idx = h.Stability.Where(d => d.Ts >= from - 86400000L && d.Ts <= to + 86400000L).ToList();
+        var idx = h.Stability.Where(d => d.Ts >= from - Fmt.Day && d.Ts <= to + Fmt.Day).ToList();
         if (idx.Count > 0) s.Para($"Windows stability index (1 to 10): lowest {idx.Min(d => d.Index):0.0}, average " +
             $"{idx.Average(d => d.Index):0.0}, latest {idx[^1].Index:0.0}. From Reliability Monitor.", 1, 9, 0.2);
         var bs = h.LastBlueScreen;

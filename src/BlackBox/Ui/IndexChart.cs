@@ -17,7 +17,7 @@ public sealed class IndexChart : Chart
 
     public void Set(List<StabilityRow> days, IEnumerable<EventRow> events, long from, long to)
     {
-        _days = days.Where(d => d.Ts >= from - 86400000L && d.Ts <= to).ToList();
+        _days = days.Where(d => d.Ts >= from - Fmt.Day && d.Ts <= to).ToList();
         _events = events.Where(e => EvType.IsCrash(e.Type) && e.Ts >= from && e.Ts <= to).ToList();
         _from = from; _to = Math.Max(to, from + 1);
         InvalidateVisual();
@@ -43,7 +43,7 @@ public sealed class IndexChart : Chart
             dc.DrawText(t, new(left - t.Width - 8, y - t.Height / 2));
         }
 
-        long days = (_to - _from) / 86400000;
+        long days = (_to - _from) / Fmt.Day;
         int step = days <= 14 ? 2 : days <= 45 ? 7 : days <= 120 ? 14 : days <= 400 ? 30 : 91;
         double last = double.MinValue;
         for (var day = Fmt.Local(_from).Date.AddDays(1); Fmt.Unix(day) <= _to; day = day.AddDays(step))

@@ -75,9 +75,9 @@ public sealed class OverviewPage : PageBase
 
     public override void Update(LiveData d)
     {
-        if (d.Rev == rev && d.Now / 60000 == minute) return;
+        if (d.Rev == rev && d.Now / Fmt.Min == minute) return;
         rev = d.Rev;
-        minute = d.Now / 60000;
+        minute = d.Now / Fmt.Min;
 
         var hist = Hist.Get(App.Data);
         var now = d.Now;
@@ -86,13 +86,13 @@ public sealed class OverviewPage : PageBase
         if (lastBlue != null)
         {
             var gap = now - lastBlue.Ts;
-            days.Set((gap / 86400000).ToString("N0"),
+            days.Set((gap / Fmt.Day).ToString("N0"),
                      Describe.Subject(lastBlue) + ", " + Fmt.Local(lastBlue.Ts).ToString("d MMM yyyy"),
-                     gap < 7L * 86400000 ? Kit.Bad : null);
+                     gap < 7 * Fmt.Day ? Kit.Bad : null);
         }
         else days.Set("None", d.Status.Imported ? "No blue screen in Windows' logs or dump files" : "Reading Windows' logs…", Kit.Good);
 
-        var crashList = hist.In(now - 30L * 86400000, now).Where(e => EvType.IsCrash(e.Type)).ToList();
+        var crashList = hist.In(now - 30 * Fmt.Day, now).Where(e => EvType.IsCrash(e.Type)).ToList();
         crashes.Set(crashList.Sum(e => e.Count).ToString("N0"),
             crashList.Count == 0
                 ? "No blue screens, app crashes or freezes"
@@ -107,13 +107,13 @@ public sealed class OverviewPage : PageBase
         }
         else index.Set("–", "Windows has not worked one out on this PC", null);
 
-        var offender = Patterns.TopOffender(hist.In(now - 90L * 86400000, now).ToList());
+        var offender = Patterns.TopOffender(hist.In(now - 90 * Fmt.Day, now).ToList());
         if (offender != null) top.Set(offender.Name, offender.Count.ToString("N0") + " " + offender.Note + " in 90 days");
         else top.Set("None", "Nothing has crashed in 90 days", Kit.Good);
 
-        long start = now - 182L * 86400000;
+        long start = now - 182 * Fmt.Day;
         map.Set(hist.In(start, now), start, now);
-        chart.Set(hist.Stability, hist.Events, now - 90L * 86400000, now);
+        chart.Set(hist.Stability, hist.Events, now - 90 * Fmt.Day, now);
         EventList.Fill(recent, hist.Events.AsEnumerable().Reverse().Take(8).ToList(),
             d.Status.Imported ? "Nothing has gone wrong that Windows kept a record of." : "Reading Windows' logs…");
 

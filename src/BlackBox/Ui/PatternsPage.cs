@@ -41,7 +41,7 @@ public sealed class PatternsPage : PageBase
     {
         var rows = Hist.Get(App.Data);
         if (_now == 0) _now = Fmt.Now;
-        var all = rows.In(_period == 0 ? 0 : _now - _period * 86_400_000L, _now).ToList();
+        var all = rows.In(_period == 0 ? 0 : _now - _period * Fmt.Day, _now).ToList();
 
         Fill(_apps, Patterns.ByApp(all), "No app has crashed or frozen in this period.");
         Fill(_modules, Patterns.ByModule(all), "No crash in this period names a module.");

@@ -90,7 +90,7 @@ public sealed class TimelinePage : PageBase
     {
         var to = _now;
         var oldest = h.Events.FirstOrDefault()?.Ts ?? to;
-        return (_period == 0 ? oldest - 86_400_000L : _now - _period * 86_400_000L, to);
+        return (_period == 0 ? oldest - Fmt.Day : _now - _period * Fmt.Day, to);
     }
 
     List<EventRow> Selection(Hist h, out long from, out long to)
@@ -109,7 +109,7 @@ public sealed class TimelinePage : PageBase
         var h = Hist.Get(App.Data);
         if (_now == 0) _now = Fmt.Now;
         var (from, to) = Range(h);
-        _map.Set(h.In(from, to, _type), Math.Max(from, to - 730L * 86_400_000L), to);
+        _map.Set(h.In(from, to, _type), Math.Max(from, to - 730 * Fmt.Day), to);
 
         var list = Selection(h, out _, out _);
         _dayRow.Visibility = _day is null ? Visibility.Collapsed : Visibility.Visible;
