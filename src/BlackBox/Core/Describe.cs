@@ -9,7 +9,7 @@ public static class Describe
 		EvType.BlueScreen => Reference.StopName(e.Code) ??
 			(e.Code != null ? "Stop code " + e.Code : "Stop code not recorded"),
 		EvType.Unexpected => "Windows stopped without shutting down",
-		EvType.AppCrash or EvType.AppHang => e.App ?? "Unknown program",
+		EvType.AppCrash or EvType.Freeze => e.App ?? "Unknown program",
 		_ => e.Title ?? "Not named",
 	};
 
@@ -19,9 +19,9 @@ public static class Describe
 		EvType.BlueScreen      => "Blue screen: " + Subject(e),
 		EvType.Unexpected      => "Unexpected shutdown",
 		EvType.AppCrash        => Subject(e) + " crashed",
-		EvType.AppHang         => Subject(e) + " stopped responding",
+		EvType.Freeze          => Subject(e) + " stopped responding",
 		EvType.Hardware        => e.Title ?? "Hardware error",
-		EvType.UpdateFailure   => "Update failed: " + Subject(e),
+		EvType.FailedUpdate    => "Update failed: " + Subject(e),
 		_ => (e.Detail?.StartsWith("Removal") == true ? "Removal failed: " : "Install failed: ") + Subject(e),
 	};
 
@@ -84,7 +84,7 @@ public static class Describe
 	// What the patterns view counts: the thing, not the event.
 	public static string? Offender(EventRow e) => e.Type switch
 	{
-		EvType.AppCrash or EvType.AppHang => e.App,
+		EvType.AppCrash or EvType.Freeze => e.App,
 		EvType.BlueScreen => e.Culprit,
 		EvType.Hardware => e.Title,
 		_ => null

@@ -24,7 +24,7 @@ public static class Patterns
 	// Crashes and freezes of a programme are told apart in the note rather
 	// than added into one number that means a different thing each time.
 	public static List<Group> ByApp(IEnumerable<EventRow> events) =>
-		By(events.Where(e => e.Type is EvType.AppCrash or EvType.AppHang),
+		By(events.Where(e => e.Type is EvType.AppCrash or EvType.Freeze),
 			e => e.App, g =>
 			{
 				int crashes = g.Where(e => e.Type == EvType.AppCrash).Sum(e => e.Count), hangs = g.Sum(e => e.Count) - crashes;
@@ -75,7 +75,7 @@ public static class Patterns
 	// The one worth opening first, across everything that goes wrong: the
 	// group with the most faults recorded against it.
 	public static Group? TopOffender(IEnumerable<EventRow> events) =>
-		By(events.Where(e => e.Type is EvType.AppCrash or EvType.AppHang
+		By(events.Where(e => e.Type is EvType.AppCrash or EvType.Freeze
 			or EvType.BlueScreen or EvType.Hardware),
 			Describe.Offender,
 			g => EvType.Plural(g.GroupBy(e => e.Type).OrderByDescending(t => t.Sum(e => e.Count)).First().Key).ToLowerInvariant()).FirstOrDefault();

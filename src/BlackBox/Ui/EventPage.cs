@@ -168,7 +168,7 @@ public sealed class EventPage : PageBase
             // ---- Dump files -------------------------------------------
             // A blue screen leaves a small dump file. Reading it needs administrator
             // rights, so Blackbox offers to include it.
-            if (detailEvent.Type == 1)
+            if (detailEvent.Type == EvType.BlueScreen)
             {
                 bool hasDump = false;
                 foreach (var key in detailEvent.Src.Values)

@@ -35,8 +35,8 @@ public sealed class Heatmap : Chart
 
     static Brush Shade(List<EventRow> list)
     {
-        if (list.Any(e => e.Type == 1)) return Kit.Blue;
-        if (list.Any(e => e.Type == 2)) return Kit.Violet;
+        if (list.Any(e => e.Type == EvType.BlueScreen)) return Kit.Blue;
+        if (list.Any(e => e.Type == EvType.Unexpected)) return Kit.Violet;
         int n = list.Sum(e => Math.Min(e.Count, 5));
         return Kit.Alpha(Kit.Accent, n >= 7 ? (byte)255 : n >= 4 ? (byte)200 : n >= 2 ? (byte)140 : (byte)85);
     }
@@ -91,16 +91,16 @@ public sealed class Heatmap : Chart
         Legend("Other events, darker for more", Kit.Alpha(Kit.Accent, 170));
         Legend("Nothing logged", Kit.Panel2);
 
-        if (_over is { } d2 && Hover is { } p2)
+        if (_over is { } hovered && Hover is { } pointer)
         {
-            int col = (int)((d2 - _from).TotalDays / 7), dow = ((int)d2.DayOfWeek + 6) % 7;
+            int col = (int)((hovered - _from).TotalDays / 7), dow = ((int)hovered.DayOfWeek + 6) % 7;
             dc.DrawRoundedRectangle(null, new(Kit.Fg, 1), new(LeftPad + col * cell - 1, Top + dow * cell - 1, box + 2, box + 2), 2, 2);
-            var tip = new List<string> { d2.ToString("ddd d MMM yyyy") };
-            if (_days.TryGetValue(d2, out var list))
+            var tip = new List<string> { hovered.ToString("ddd d MMM yyyy") };
+            if (_days.TryGetValue(hovered, out var list))
                 tip.AddRange(list.GroupBy(e => e.Type).OrderBy(g => g.Key)
                     .Select(g => $"{g.Sum(e => e.Count)} × {(g.Sum(e => e.Count) == 1 ? EvType.Name(g.Key) : EvType.Plural(g.Key)).ToLowerInvariant()}"));
             else tip.Add("Nothing logged");
-            Tip(dc, tip.ToArray(), p2.X, p2.Y);
+            Tip(dc, tip.ToArray(), pointer.X, pointer.Y);
         }
         Cursor = _over != null && Click != null && _days.ContainsKey(_over.Value) ? Cursors.Hand : Cursors.Arrow;
     }
