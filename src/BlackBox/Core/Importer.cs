@@ -27,10 +27,9 @@ public static class Importer
     public const string EventLogSource = "EventLog";
 
     /// <summary>How far back to look before an incident for trouble that might explain it.</summary>
-    const long ContextWindow = 6 * 3600000L;
+    const long ContextWindow = 6 * Fmt.Hour;
 
-    public static readonly string[] AppProviders = ["Application Error", "Application Hang", ".NET Runtime",
-        "Windows Error Reporting"];
+    public static readonly string[] AppProviders = [AppError, AppHang, DotNet, Wer];
 
     static readonly string[] CrashReports = ["APPCRASH", "BEX", "BEX64", "CLR20r3", "MoAppCrash", "MoBEX",
         "MoBEX64"];
@@ -86,7 +85,7 @@ public static class Importer
         var c = new Ctx(db, st);
         long start = Fmt.Now;
         readFailed = false;
-        long since = full ? 0 : Math.Max(0, (db.GetState<Cursor>("cursor")?.Ts ?? 0) - 2 * 3600000);
+        long since = full ? 0 : Math.Max(0, (db.GetState<Cursor>("cursor")?.Ts ?? 0) - 2 * Fmt.Hour);
         var evs = new List<Ev>();
 
         evs.AddRange(Read("Application", [AppError], [1000], since));
@@ -108,9 +107,7 @@ public static class Importer
 
         // The same crash can be recorded moments apart by both the application log and WER, so the application
         // log is written first and its rows are there to be joined.
-        var evs2 = new List<Ev>();
-        evs2.AddRange(evs.OrderBy(e => e.Ts).ThenBy(e => e.Provider == Wer ? 1 : 0));
-        evs = evs2;
+        evs = evs.OrderBy(e => e.Ts).ThenBy(e => e.Provider == Wer ? 1 : 0).ToList();
 
         db.Batch(() =>
         {
@@ -226,7 +223,7 @@ public static class Importer
     {
         if (ev.At(0) is not { } app) return;
         string report = ev.At(12);
-        var row = Find(c, EventRow.AppCrash, report, app, ev, 15000) ?? new EventRow { Type = EventRow.AppCrash, Ts = ev.Ts };
+        var row = Find(c, EvType.AppCrash, report, app, ev, 15000) ?? new EventRow { Type = EvType.AppCrash, Ts = ev.Ts };
         string src = ev.Where;
         row.Ts = Math.Min(row.Ts, ev.Ts);
         OwnName(row, app, src);
@@ -254,7 +251,7 @@ public static class Importer
     {
         if (ev.At(0) is not { } app) return;
         string report = ev.At(6);
-        var row = Find(c, EventRow.AppHang, report, app, ev, 15000) ?? new EventRow { Type = EventRow.AppHang, Ts = ev.Ts };
+        var row = Find(c, EvType.Freeze, report, app, ev, 15000) ?? new EventRow { Type = EvType.Freeze, Ts = ev.Ts };
         string src = ev.Where;
         row.Ts = Math.Min(row.Ts, ev.Ts);
         OwnName(row, app, src);
@@ -280,7 +277,7 @@ public static class Importer
         string version = Get(@"\.NET Version");
         string descr = Get("Description");
         string info = Get("Exception Info");
-        var row = Find(c, EventRow.AppCrash, null, app, ev, 15000) ?? new EventRow { Type = EventRow.AppCrash, Ts = ev.Ts };
+        var row = Find(c, EvType.AppCrash, null, app, ev, 15000) ?? new EventRow { Type = EvType.AppCrash, Ts = ev.Ts };
         string src = ev.Where;
         row.Ts = Math.Min(row.Ts, ev.Ts);
         row.Fill("App", ref row.App, app, src);
@@ -314,8 +311,8 @@ public static class Importer
         {
             if (Cp(1) is not { } named) return;
             string name = start ? named.Split('_')[0] : named;
-            var row = Find(c, EventRow.AppCrash, report, name, ev, 180000)
-                      ?? new EventRow { Type = EventRow.AppCrash, Ts = ev.Ts };
+            var row = Find(c, EvType.AppCrash, report, name, ev, 180000)
+                      ?? new EventRow { Type = EvType.AppCrash, Ts = ev.Ts };
             bool bex   = app.Contains("BEX", StringComparison.OrdinalIgnoreCase);
             bool clr   = app.Equals("CLR20r3", StringComparison.OrdinalIgnoreCase);
             int shift  = start ? 1 : 0;
@@ -337,8 +334,8 @@ public static class Importer
         {
             if (Cp(1) is not { } named) return;
             string name = start ? named.Split('_')[0] : named;
-            var row = Find(c, EventRow.AppHang, report, name, ev, 180000)
-                      ?? new EventRow { Type = EventRow.AppHang, Ts = ev.Ts };
+            var row = Find(c, EvType.Freeze, report, name, ev, 180000)
+                      ?? new EventRow { Type = EvType.Freeze, Ts = ev.Ts };
             row.Fill("App", ref row.App, name, src);
             row.Fill("AppVersion", ref row.AppVersion, Cp(start ? 3 : 2), src);
             row.Fill("ReportId", ref row.ReportId, report, src);
@@ -348,7 +345,7 @@ public static class Importer
         {
             if (Codes.Parse(Cp(1)) is not { } code) return;
             var row = (report != null ? c.Db.ByReport(report) : null)
-                      ?? new EventRow { Type = EventRow.HwError, Ts = ev.Ts };
+                      ?? new EventRow { Type = EvType.Hardware, Ts = ev.Ts };
             string hex = "0x" + code.ToString("X");
             row.Fill("Code", ref row.Code, hex, src);
             row.Fill("Params", ref row.Params,
@@ -359,13 +356,13 @@ public static class Importer
         }
         else if (app.Equals("BlueScreen", StringComparison.OrdinalIgnoreCase))
         {
-            if (c.Db.NearBoot(ev.Ts, 3600000) is not { } existing)
+            if (c.Db.NearBoot(ev.Ts, Fmt.Hour) is not { } existing)
             {
-                existing = new EventRow { Type = EventRow.Crash, Ts = ev.Ts, Approx = true, BootTs = ev.Ts };
+                existing = new EventRow { Type = EvType.BlueScreen, Ts = ev.Ts, Approx = true, BootTs = ev.Ts };
             }
 
             var row = existing;
-            if (row.Type != EventRow.Crash) { row.Type = EventRow.Crash; row.Src["Type"] = src; }
+            if (row.Type != EvType.BlueScreen) { row.Type = EvType.BlueScreen; row.Src["Type"] = src; }
             row.Fill("Code", ref row.Code, Codes.Hex(Cp(1), 8), src);
             row.Fill("Params", ref row.Params,
                 string.Join(", ", new[] { Cp(2), Cp(3), Cp(4), Cp(5) }.Where(p => p != null).Select(p => Codes.Hex(p, 16) ?? p)), src);
@@ -383,14 +380,14 @@ public static class Importer
         var fields = new List<string[]>();
 
         // Joined to an incident already recorded within a few minutes of the same boot.
-        var row = c.Db.NearBoot(ev.Ts, ((ev.Provider == KernelPower || ev.Provider == EventLogSource) ? 5 : 15) * 60000L);
+        var row = c.Db.NearBoot(ev.Ts, ((ev.Provider == KernelPower || ev.Provider == EventLogSource) ? 5 : 15) * Fmt.Min);
         if (row != null && Has(c, row, ev)) row = null;
-        row ??= new EventRow { Type = EventRow.Shutdown, Ts = ev.Ts, Approx = true, BootTs = ev.Ts };
+        row ??= new EventRow { Type = EvType.Unexpected, Ts = ev.Ts, Approx = true, BootTs = ev.Ts };
 
         row.BootTs = Math.Min(row.BootTs ?? ev.Ts, ev.Ts);
         row.Src.TryAdd("Boot", src);
         if (row.Approx) row.Ts = row.BootTs.Value;
-        void AddCode() { if (row.Type != EventRow.Crash) { row.Type = EventRow.Crash; row.Src["Type"] = src; } }
+        void AddCode() { if (row.Type != EvType.BlueScreen) { row.Type = EvType.BlueScreen; row.Src["Type"] = src; } }
         string P(int i) => Codes.Hex(ev.Get("BugcheckParameter" + i, i), 16) ?? "?";
 
         if (ev.Provider == KernelPower)
@@ -398,10 +395,10 @@ public static class Importer
             fields = ev.Fields(["BugcheckCode", "BugcheckParameter1", "BugcheckParameter2", "BugcheckParameter3",
                 "BugcheckParameter4", "SleepInProgress", "PowerButtonTimestamp"]);
             // A stop code of zero means no bugcheck was recorded.
-            if (uint.TryParse(ev.Get("BugcheckCode", 0), out uint code1) && code1 != 0)
+            if (uint.TryParse(ev.Get("BugcheckCode", 0), out uint code) && code != 0)
             {
                 AddCode();
-                row.Fill("Code", ref row.Code, "0x" + code1.ToString("X8"), src);
+                row.Fill("Code", ref row.Code, "0x" + code.ToString("X8"), src);
                 row.Fill("Params", ref row.Params, string.Join(", ", Enumerable.Range(1, 4).Select(P)), src);
             }
 
@@ -497,7 +494,7 @@ public static class Importer
 
         if (row == null)
         {
-            row = new EventRow { Type = EventRow.HwError, Ts = ev.Ts, Agg = agg };
+            row = new EventRow { Type = EvType.Hardware, Ts = ev.Ts, Agg = agg };
             row.Fill("Code", ref row.Code, "WHEA " + ev.Id, src);
             row.Fill("Title", ref row.Title, name, src);
             row.Fill("Detail", ref row.Detail, string.Join("; ", detail), src);
@@ -518,7 +515,7 @@ public static class Importer
         string title = ev.Get("updateTitle", 1);
         if (title == null) return;
         string src = ev.Where;
-        var row = new EventRow { Type = EventRow.Update, Ts = ev.Ts };
+        var row = new EventRow { Type = EvType.FailedUpdate, Ts = ev.Ts };
         row.Fill("Title", ref row.Title, title, src);
         row.Fill("Code", ref row.Code, Codes.Hex(ev.Get("errorCode", 0), 8), src);
         if (StoreApp.IsMatch(title))
@@ -532,7 +529,7 @@ public static class Importer
         // 1033 'Windows Installer installed the product ...' 1034 'removed the product ...', same parameters.
         if (!(ev.At(0) is { } product && ev.At(3) is { } status and not "0")) return;
         string src = ev.Where;
-        var row = new EventRow { Type = EventRow.Install, Ts = ev.Ts };
+        var row = new EventRow { Type = EvType.FailedInstall, Ts = ev.Ts };
         row.Fill("Title", ref row.Title, (product + " " + ev.At(1)).TrimEnd(), src);
         row.Fill("Code", ref row.Code, status, src);
         row.Fill("Detail", ref row.Detail, ev.Id == 1033 ? "Installation by Windows Installer" : "Removal by Windows Installer", src);
@@ -581,12 +578,12 @@ public static class Importer
                 && !(existing.DumpFile ?? "").EndsWith(file, StringComparison.OrdinalIgnoreCase))
                 existing = null;
 
-            existing ??= new EventRow { Type = EventRow.Crash, Ts = d.CrashTs > 0 ? d.CrashTs : d.Modified,
+            existing ??= new EventRow { Type = EvType.BlueScreen, Ts = d.CrashTs > 0 ? d.CrashTs : d.Modified,
                                         Approx = d.CrashTs == 0 };
 
             bool isCrash = existing.Id == 0;
             string src = "Dump file header, " + d.File;
-            if (existing.Type != EventRow.Crash) { existing.Type = EventRow.Crash; existing.Src["Type"] = src; }
+            if (existing.Type != EvType.BlueScreen) { existing.Type = EvType.BlueScreen; existing.Src["Type"] = src; }
             if (d.CrashTs > 0 && existing.Src.GetValueOrDefault("Ts") != src)
             {
                 existing.Ts = d.CrashTs;
@@ -753,7 +750,7 @@ public static class Importer
             if (e.Get("IntendedPackageStateTextized", -1) != "Installed") continue;
             if (Codes.Parse(e.Get("ErrorCode", -1)).GetValueOrDefault() != 0) continue;
             if (e.Get("PackageIdentifier", -1) is not { } pkg) continue;
-            changes.Add(new ChangeRow { Ts = e.Ts, Kind = ChangeRow.Patch, Title = "Windows update " + pkg,
+            changes.Add(new ChangeRow { Ts = e.Ts, Kind = ChangeKind.Update, Title = "Windows update " + pkg,
                 Detail = "Installed by " + (e.Get("Client", -1) ?? "Windows") + ". From the Setup log." });
         }
 
@@ -769,7 +766,7 @@ public static class Importer
             bool driver = title.Contains("driver", StringComparison.OrdinalIgnoreCase);
             changes.Add(new ChangeRow
             {
-                Ts = e.Ts, Kind = driver ? ChangeRow.DriverInstall : ChangeRow.Patch,
+                Ts = e.Ts, Kind = driver ? ChangeKind.Driver : ChangeKind.Update,
                 Title = title, Detail = "Installed by Windows Update. From the "
                     + (e.Reliability ? "Reliability Monitor record of the System log" : "System log") + ".",
             });
@@ -780,7 +777,7 @@ public static class Importer
             if (e.Get("DriverName", -1) is not { } drv) continue;
             changes.Add(new ChangeRow
             {
-                Ts = e.Ts, Kind = ChangeRow.DriverInstall,
+                Ts = e.Ts, Kind = ChangeKind.Driver,
                 Title = ("Driver installed: " + drv + " " + e.Get("DriverVersion", -1)).TrimEnd(),
                 Detail = "For " + (e.Get("DeviceInstanceID", -1) ?? "a device") + ". From the System log.",
             });
@@ -798,7 +795,7 @@ public static class Importer
             if (known.TryGetValue(dev, out string prev) && prev != cur)
                 changes.Add(new ChangeRow
                 {
-                    Ts = e.Ts, Kind = ChangeRow.DriverInstall,
+                    Ts = e.Ts, Kind = ChangeKind.Driver,
                     Title = ("Driver changed: " + e.Get("DriverProvider", -1) + " " + cur).Replace("  ", " "),
                     Detail = $"Was {prev}, for {dev}. From the Kernel-PnP configuration log.",
                 });
@@ -810,7 +807,7 @@ public static class Importer
         foreach (var e in ins.Concat(reliability.Where(r => r.Provider == Msi && r.Id == 1033 && !seen.Contains(r.Key))))
         {
             if (!(e.At(0) is { } p && e.At(3) is { } s and "0")) continue;
-            changes.Add(new ChangeRow { Ts = e.Ts, Kind = ChangeRow.AppInstall, Title = (p + " " + e.At(1)).TrimEnd(),
+            changes.Add(new ChangeRow { Ts = e.Ts, Kind = ChangeKind.Program, Title = (p + " " + e.At(1)).TrimEnd(),
                 Detail = "Installed by Windows Installer. From the " + (e.Reliability ? "Reliability Monitor record of the Application log" : "Application log") + "." });
         }
 
@@ -853,11 +850,11 @@ public static class Importer
                         if (k.GetValue("InstallDate") is not string date
                             || !DateTime.TryParseExact(date.Trim(), "yyyyMMdd", null,
                                 System.Globalization.DateTimeStyles.None, out var day)) continue;
-                        string name2 = (title.Trim() + " "
+                        string label = (title.Trim() + " "
                             + (k.GetValue("DisplayVersion") as string)).TrimEnd();
-                        if (!found.Add(name2 + date)) continue;
-                        row = new ChangeRow { Ts = Fmt.Unix(day.AddHours(12)), Kind = ChangeRow.AppInstall,
-                            Title = name2,
+                        if (!found.Add(label + date)) continue;
+                        row = new ChangeRow { Ts = Fmt.Unix(day.AddHours(12)), Kind = ChangeKind.Program,
+                            Title = label,
                             Detail = "Day taken from the installed-programs list; the time of day is not recorded." };
                     }
                     catch { }

@@ -5,7 +5,7 @@ using Brush = System.Windows.Media.Brush;
 using WpfButton = System.Windows.Controls.Button;
 using WpfPanel = System.Windows.Controls.Panel;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using Panel = System.Windows.Controls.StackPanel;
+using StackPanel = System.Windows.Controls.StackPanel;
 
 namespace Blackbox.Ui;
 
@@ -30,7 +30,7 @@ public sealed class SettingsPage : PageBase
 
     static System.Windows.FrameworkElement Line(params object[] parts)
     {
-        var row = new Panel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new(0, 0, 0, 10) };
+        var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new(0, 0, 0, 10) };
         foreach (var p in parts)
         {
             var e = p as System.Windows.FrameworkElement ?? Kit.T((string)p);
