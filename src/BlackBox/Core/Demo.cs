@@ -23,9 +23,9 @@ public static class Demo
             // A stop 0xD1 inside the network driver, with the adapter's
             // warnings from the hour before it
 
-            var one = E(9, 22, 41, "0x000000D1", "0x0000000000000028, 0x0000000000000002, 0x0000000000000000, 0xFFFFF8061A2C4F10", "netfast64.sys", "Parameter 4 of the stop code is the address of the instruction that was running. That address is inside netfast64.sys.");
-            Pre(one, 3, "netfast64", 5007, 2, "Driver", "The network adapter reported an internal error and was reset.", 4);
-            Pre(one, 47, "netfast64", 5002, 3, "Driver", "The network adapter took longer than expected to answer.", 2);
+            var network = E(9, 22, 41, "0x000000D1", "0x0000000000000028, 0x0000000000000002, 0x0000000000000000, 0xFFFFF8061A2C4F10", "netfast64.sys", "Parameter 4 of the stop code is the address of the instruction that was running. That address is inside netfast64.sys.");
+            Pre(network, 3, "netfast64", 5007, 2, "Driver", "The network adapter reported an internal error and was reset.", 4);
+            Pre(network, 47, "netfast64", 5002, 3, "Driver", "The network adapter took longer than expected to answer.", 2);
 
             var display = E(58, 14, 5, "0x0000009F", "0x0000000000000003, 0xFFFFB10E5A2D1060, 0xFFFFF8051E86F7B0, 0xFFFFB10E61FA9010", null, null);
             Pre(display, 12, "Display", 4101, 3, "Driver", "Display driver stopped responding and has successfully recovered.");
@@ -35,10 +35,10 @@ public static class Demo
             Pre(whea, 26, "Microsoft-Windows-WHEA-Logger", 19, 3, "Hardware", "A corrected hardware error has occurred. Reported by component: Processor Core. Error Type: Cache Hierarchy Error.", 6);
 
             // Shutdowns with no stop code, one of them after disk retries
-            var mc = E(33, 3, 12, null, null, null, null);
-            Pre(mc, 95, "disk", 153, 3, "Disk", "The IO operation at logical block address 0x1a2b3c for Disk 1 was retried.", 3);
+            var disk = E(33, 3, 12, null, null, null, null);
+            Pre(disk, 95, "disk", 153, 3, "Disk", "The IO operation at logical block address 0x1a2b3c for Disk 1 was retried.", 3);
 
-            var susp = E(102, 16, 48, null, null, null, null);
+            E(102, 16, 48, null, null, null, null);
 
             // Change events: drivers, OS updates and installed programs
             foreach (var (d, t, detail, kind) in new[]
@@ -68,8 +68,8 @@ public static class Demo
                 AppCrash(d, 19 + rnd.Next(4), "OrbitGame.exe", "1.14.2.0", "ngfx64.dll", "31.0.15.5222", "0xC0000005", "0x" + rnd.Next(4096, 1048575).ToString("x"));
             foreach (var d in new[] { 28, 86 })
             {
-                var woj = rnd.Next(4096, 65535);
-                AppCrash(d, 8, "explorer.exe", "10.0.19041.5915", "shellview.dll", "2.3.0.0", "0xC0000374", "0x" + woj.ToString("x"));
+                var offset = rnd.Next(4096, 65535);
+                AppCrash(d, 8, "explorer.exe", "10.0.19041.5915", "shellview.dll", "2.3.0.0", "0xC0000374", "0x" + offset.ToString("x"));
             }
             foreach (var d in new[] { 2, 5, 16, 31, 48, 70, 71, 104, 137 })
             {
@@ -81,9 +81,9 @@ public static class Demo
                 AppHang(d, 21, "OrbitGame.exe", "1.14.2.0");
 
             // Runs of corrected hardware errors, one row per day with a count
-            foreach (var (ev, hour) in new[] { (131, 14), (132, 9), (20, 2) })
+            foreach (var (daysAgo, count) in new[] { (131, 14), (132, 9), (20, 2) })
             {
-                var w = new EventRow { Type = 5, Ts = Ts(ev, 13, 5), LastTs = Ts(ev, 19, 40), Count = hour, Agg = "demo:" + ev, Alerted = true };
+                var w = new EventRow { Type = EvType.Hardware, Ts = Ts(daysAgo, 13, 5), LastTs = Ts(daysAgo, 19, 40), Count = count, Agg = "demo:" + daysAgo, Alerted = true };
                 w.Fill("Code", ref w.Code, "WHEA 19", "System log, WHEA-Logger event 19");
                 w.Fill("Title", ref w.Title, "A corrected hardware error has occurred", "System log, WHEA-Logger event 19");
                 w.Fill("Detail", ref w.Detail, "Reported by component: Processor Core; Error Source: Corrected Machine Check; Error Type: Cache Hierarchy Error; Processor APIC ID: 4", "System log, WHEA-Logger event 19");
@@ -96,7 +96,7 @@ public static class Demo
                 });
             }
             {
-                var e = new EventRow { Type = 5, Ts = Ts(58, 13, 51), Alerted = true };
+                var e = new EventRow { Type = EvType.Hardware, Ts = Ts(58, 13, 51), Alerted = true };
                 e.Fill("Code", ref e.Code, "0x141", "Application log, Windows Error Reporting event 1001");
                 e.Fill("Title", ref e.Title, "Live kernel event VIDEO_ENGINE_TIMEOUT_DETECTED", "Application log, Windows Error Reporting event 1001");
                 e.Fill("Params", ref e.Params, "0xFFFFB10E5C3A2460, 0xFFFFF8052C0E1A84, 0x0, 0x1F3C", "Application log, Windows Error Reporting event 1001");
@@ -114,14 +114,14 @@ public static class Demo
                 (155, "2026-05 Cumulative Update for Windows 10 Version 22H2 for x64-based Systems (KB5095004)", "0x8024200D"),
             })
             {
-                var e = new EventRow { Type = 6, Ts = Ts(daysAgo, 4, 15), Alerted = true };
+                var e = new EventRow { Type = EvType.FailedUpdate, Ts = Ts(daysAgo, 4, 15), Alerted = true };
                 e.Fill("Title", ref e.Title, title, "System log, WindowsUpdateClient event 20");
                 e.Fill("Code", ref e.Code, code, "System log, WindowsUpdateClient event 20");
                 db.Save(e);
                 Src(e, "System log, WindowsUpdateClient event 20", new[] { new[] { "errorCode", code.ToLowerInvariant() }, new[] { "updateTitle", title }, new[] { "updateRevisionNumber", "1" } });
             }
             {
-                var e = new EventRow { Type = 7, Ts = Ts(13, 11, 2), Alerted = true };
+                var e = new EventRow { Type = EvType.FailedInstall, Ts = Ts(13, 11, 2), Alerted = true };
                 e.Fill("Title", ref e.Title, "Frame Studio 8.2.0", "Application log, MsiInstaller event 1033");
                 e.Fill("Code", ref e.Code, "1603", "Application log, MsiInstaller event 1033");
                 e.Fill("Detail", ref e.Detail, "Installation by Windows Installer", "Application log, MsiInstaller event 1033");
@@ -154,7 +154,7 @@ public static class Demo
 
         void AppCrash(int daysAgo, int hour, string app, string version, string module, string moduleVersion, string code, string offset)
         {
-            var e = new EventRow { Type = 3, Ts = Ts(daysAgo, hour, rnd.Next(60)), Alerted = true };
+            var e = new EventRow { Type = EvType.AppCrash, Ts = Ts(daysAgo, hour, rnd.Next(60)), Alerted = true };
             var path = "C:\\Program Files\\" + app.Replace(".exe", "") + "\\" + app;
             var mpath = module.EndsWith(".exe") ? path : "C:\\Windows\\System32\\" + module;
 
@@ -186,7 +186,7 @@ public static class Demo
 
         void AppHang(int daysAgo, int hour, string app, string version)
         {
-            var e = new EventRow { Type = 4, Ts = Ts(daysAgo, hour, rnd.Next(60)), Alerted = true };
+            var e = new EventRow { Type = EvType.Freeze, Ts = Ts(daysAgo, hour, rnd.Next(60)), Alerted = true };
             var path = "C:\\Program Files\\" + app.Replace(".exe", "") + "\\" + app;
 
             e.Fill("App", ref e.App, app, "Application log, Application Hang event 1002");
@@ -205,7 +205,7 @@ public static class Demo
         EventRow E(int daysAgo, int hour, int minute, string? code, string? parameters, string? culprit, string? how)
         {
             var ts = Ts(daysAgo, hour, minute);
-            var e = new EventRow { Type = code == null ? 2 : 1, Ts = ts, BootTs = ts + 96_000, Alerted = true, CtxDone = true };
+            var e = new EventRow { Type = code == null ? EvType.Unexpected : EvType.BlueScreen, Ts = ts, BootTs = ts + 96_000, Alerted = true, CtxDone = true };
             e.Src["Ts"] = code == null ? "System log, EventLog event 6008" : "Dump file header, C:\\Windows\\Minidump\\demo.dmp";
             e.Src["Type"] = code == null ? "System log, Kernel-Power event 41" : "System log, WER-SystemErrorReporting event 1001";
             e.Src["Boot"] = "System log, Kernel-Power event 41";
