@@ -147,6 +147,9 @@ public class NetTests
             Until(() => TapeStore.Get(16)?.Media != null && MonitorView.PlayingKey == 16);
             Assert.True(TapeStore.Get(16).Media.Frames.Count > 50);
 
+            // The host has sent its play message; a second lets the client take it in before it
+            // reads its monitor, which it could otherwise do first in the same step.
+            client.StandardInput.WriteLine("wait 1");
             client.StandardInput.WriteLine("monitor");
             client.StandardInput.WriteLine("terminal blackbox video");
             client.StandardInput.Flush();
