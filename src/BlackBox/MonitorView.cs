@@ -842,7 +842,7 @@ namespace BlackBox
                 if (!icon.Used) icon.Root.gameObject.SetActive(false);
 
             // Event labels.
-            int nL = 0;
+            int labels = 0;
             // A label stays for 4 seconds after its event. Events without a position stack in rows
             // 20 px apart near the bottom centre.
             foreach (var ev in tape.Events)
@@ -852,9 +852,9 @@ namespace BlackBox
                 if (text == null) continue;
                 Vector2 ep;
                 if (ev.HasPos) { if (!Project(cam, size, ev.Pos, out ep)) continue; }
-                else ep = new Vector2(size.x * 0.5f, size.y * 0.12f + nL * 20f);
-                if (nL >= _eventLabels.Count) _eventLabels.Add(UiKit.Text("Ev", _overlay, 14, Amber, TextAlignmentOptions.Center));
-                var lab = _eventLabels[nL++];
+                else ep = new Vector2(size.x * 0.5f, size.y * 0.12f + labels * 20f);
+                if (labels >= _eventLabels.Count) _eventLabels.Add(UiKit.Text("Ev", _overlay, 14, Amber, TextAlignmentOptions.Center));
+                var lab = _eventLabels[labels++];
                 lab.gameObject.SetActive(true);
                 lab.text = $"{text}  {ev.Time:0.0}s";
                 lab.color = ev.Type == EventType.Damage || ev.Type == EventType.Grabbed ? new Color(1f, 0.6f, 0.35f) :
@@ -866,7 +866,7 @@ namespace BlackBox
                 lab.rectTransform.anchoredPosition = ep + new Vector2(0, 22);
                 lab.transform.SetAsLastSibling();
             }
-            for (int i = nL; i < _eventLabels.Count; i++) _eventLabels[i].gameObject.SetActive(false);
+            for (int i = labels; i < _eventLabels.Count; i++) _eventLabels[i].gameObject.SetActive(false);
         }
 
         /// <summary>

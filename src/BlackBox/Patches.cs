@@ -6,7 +6,6 @@
  * requests, all gated by MapPatch.Active. BeginReplay has to be called before Active can be true,
  * and EndReplay puts back the label state saved then.
  */
-using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 
