@@ -153,17 +153,17 @@ public sealed class EventPage : PageBase
 
             // ---- What changed just before (the change timeline) ------
             // Windows updates, driver installs and program installs in the days before.
-            var changeDate = detailEvent.Approx ? (detailEvent.BootTs != null ? detailEvent.BootTs.Value : detailEvent.Ts) : detailEvent.Ts;
+            var changeDate = detailEvent.Approx ? (detailEvent.BootTs ?? detailEvent.Ts) : detailEvent.Ts;
             var changes = hist.ChangesBefore(changeDate, 7);
-            var ctable = new Table(new[] { ("When", 0.9, false), ("Kind", 0.8, false), ("What", 2.6, false), ("From", 2.0, false) });
-            ctable.SetRows(changes.Select(c => new[] { Fmt.Local(c.Ts).ToString("ddd d MMM, HH:mm"), ChangeKind.Name(c.Kind), c.Title, c.Detail }).ToList(),
+            var changeTable = new Table(new[] { ("When", 0.9, false), ("Kind", 0.8, false), ("What", 2.6, false), ("From", 2.0, false) });
+            changeTable.SetRows(changes.Select(c => new[] { Fmt.Local(c.Ts).ToString("ddd d MMM, HH:mm"), ChangeKind.Name(c.Kind), c.Title, c.Detail }).ToList(),
                 (r, cl) => cl == 2 ? Kit.Fg : cl == 1 ? Kit.ChangeColor(changes[r].Kind) : Kit.Dim,
                 "No Windows update, driver install or program install is on record for the seven days before.");
 
             sections.Add(Kit.Titled("What changed before this",
                 Kit.Stack(10,
                     Kit.T("Windows updates, driver installs and program installs in the seven days before, from the logs.", 12, Kit.Faint, false, true),
-                    ctable)));
+                    changeTable)));
 
             // ---- Dump files -------------------------------------------
             // A blue screen leaves a small dump file. Reading it needs administrator
